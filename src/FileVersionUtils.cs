@@ -28,9 +28,7 @@ namespace Util.SybeVo
             catch (Exception ex)
             {
                 LoggerUtils.LogError($"Failed to get file version for {filePath}, fallback to default version value \"0\"", ex);
-                // Version("0") throws because it needs at least two parts, so this fallback can
-                // itself throw out of the method.
-                return new Version("0");
+                return new Version();
             }
         }
     }

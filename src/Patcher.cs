@@ -144,7 +144,7 @@ namespace Util.SybeVo
                 {
                     // The runtime is treated as out of date when the registry Release value is
                     // missing or lower than the required key.
-                    LoggerUtils.LogInfo($".NET Framework version release key is older than {_dotNetInstallerPath}, updating .NET Framework runtime...");
+                    LoggerUtils.LogInfo($".NET Framework version release key is older than {_dotNetVersionReleaseKey}, updating .NET Framework runtime...");
 
                     // update .NET Framwork runtime
                     Console.WriteLine("Updating .NET Framework runtime...");
