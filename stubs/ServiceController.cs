@@ -112,12 +112,13 @@ namespace System.ServiceProcess
         /// <param name="status">New status.</param>
         private void WriteStatus(ServiceControllerStatus status)
         {
-            if (Status == status)
+            string[] fields = ReadFields();
+            if (fields[0] == status.ToString())
             {
                 throw new InvalidOperationException($"Service {Path.GetFileName(_serviceFilePath)} is already {status}.");
             }
 
-            File.WriteAllText(_serviceFilePath, $"{status} {ReadFields()[1]}");
+            File.WriteAllText(_serviceFilePath, $"{status} {fields[1]}");
         }
     }
 }
