@@ -17,7 +17,7 @@ namespace Util.SybeVo.Tests
 
         /// <summary>
         /// A run replaces the older binaries, registers the license DLL, updates the config at the
-        /// target version, leaves a running service running and no backup behind.
+        /// target version and leaves a running service running.
         /// </summary>
         [Fact]
         public void Patch_ReplacesOlderBinaries_RegistersLicenseDll_UpdatesConfig()
@@ -33,8 +33,8 @@ namespace Util.SybeVo.Tests
             string output = _workspace.Run(true, "Svc");
 
             Assert.Contains("Patching done!", output);
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Lib.dll"), Workspace.NewBinary));
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Core.exe"), Workspace.NewBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Lib.dll", Workspace.NewBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Core.exe", Workspace.NewBinary));
             Assert.Equal("new", File.ReadAllText(Path.Combine(_workspace.ServiceFolder, "Core.exe.config")));
             Assert.DoesNotContain("Failed to start service", output);
             Assert.Equal("Running", Workspace.ServiceStatus("Svc"));
@@ -119,7 +119,7 @@ namespace Util.SybeVo.Tests
             string output = _workspace.Run(false, "Svc", "Missing");
 
             Assert.Contains("Service Missing does not exist!", output);
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Lib.dll"), Workspace.OldBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Lib.dll", Workspace.OldBinary));
             Assert.Equal("Running", Workspace.ServiceStatus("Svc"));
         }
 
@@ -156,8 +156,8 @@ namespace Util.SybeVo.Tests
             File.WriteAllText(Path.Combine(_workspace.PatchFolder, "Core.exe.config"), "new");
 
             Assert.Contains("Patching done!", _workspace.Run(false));
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Older.dll"), Workspace.NewBinary));
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Equal.exe"), Workspace.OldBinary, "installed"));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Older.dll", Workspace.NewBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Equal.exe", Workspace.OldBinary, "installed"));
             Assert.False(File.Exists(Path.Combine(_workspace.ServiceFolder, "Unmatched.dll")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(_workspace.ServiceFolder, "Core.exe.config")));
         }
@@ -175,7 +175,7 @@ namespace Util.SybeVo.Tests
 
             Assert.Contains("Patching done!", _workspace.Run(false));
             Assert.Equal("installed", File.ReadAllText(Path.Combine(_workspace.ServiceFolder, "Native.dll")));
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Lib.dll"), Workspace.NewBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Lib.dll", Workspace.NewBinary));
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace Util.SybeVo.Tests
             string output = _workspace.Run(true);
 
             Assert.Contains("Failed to register license DLL", output);
-            Assert.True(Workspace.Holds(Path.Combine(_workspace.ServiceFolder, "Rolled.dll"), Workspace.OldBinary));
+            Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Rolled.dll", Workspace.OldBinary));
             Assert.DoesNotContain(Directory.GetDirectories(Path.GetTempPath()).Except(tempFolders), folder => File.Exists(Path.Combine(folder, "Rolled.dll")));
         }
     }

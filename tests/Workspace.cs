@@ -99,19 +99,31 @@ namespace Util.SybeVo.Tests
         /// <param name="tail">Text to add.</param>
         public static void Write(string folder, string name, string source, string tail = "")
         {
-            File.WriteAllBytes(Path.Combine(folder, name), File.ReadAllBytes(source).Concat(System.Text.Encoding.UTF8.GetBytes(tail)).ToArray());
+            File.WriteAllBytes(Path.Combine(folder, name), Bytes(source, tail));
         }
 
         /// <summary>
-        /// Tells whether a file holds the same bytes as another.
+        /// Tells whether a file holds what <see cref="Write"/> would write for the same arguments.
         /// </summary>
-        /// <param name="path">File to check.</param>
+        /// <param name="folder">Folder of the file.</param>
+        /// <param name="name">File name.</param>
         /// <param name="source">File it should equal.</param>
         /// <param name="tail">Text added to the source's bytes.</param>
         /// <returns>True when the bytes are equal.</returns>
-        public static bool Holds(string path, string source, string tail = "")
+        public static bool Holds(string folder, string name, string source, string tail = "")
         {
-            return File.ReadAllBytes(path).SequenceEqual(File.ReadAllBytes(source).Concat(System.Text.Encoding.UTF8.GetBytes(tail)));
+            return File.ReadAllBytes(Path.Combine(folder, name)).SequenceEqual(Bytes(source, tail));
+        }
+
+        /// <summary>
+        /// Gets a file's bytes with text added at their end.
+        /// </summary>
+        /// <param name="source">File to read.</param>
+        /// <param name="tail">Text to add.</param>
+        /// <returns>The bytes.</returns>
+        private static byte[] Bytes(string source, string tail)
+        {
+            return File.ReadAllBytes(source).Concat(System.Text.Encoding.UTF8.GetBytes(tail)).ToArray();
         }
 
         /// <summary>
