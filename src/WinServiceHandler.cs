@@ -54,6 +54,10 @@ namespace Util.SybeVo
         {
             try
             {
+                // The controller keeps the status it read in the constructor; a service that
+                // stopped since then must be seen as stopped.
+                _serviceController.Refresh();
+
                 // Returning early for a stopped service still leaves the handler in the list, so
                 // Cleanup restarts it only if it is set to start automatically.
                 if (_serviceController.Status.Equals(ServiceControllerStatus.Stopped))

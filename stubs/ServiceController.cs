@@ -39,6 +39,12 @@ namespace System.ServiceProcess
         private readonly string _serviceFilePath;
 
         /// <summary>
+        /// Status last read from the service's file, kept until <see cref="Refresh"/> as the
+        /// Service Control Manager's controller keeps it; null until it is read.
+        /// </summary>
+        private ServiceControllerStatus? _status;
+
+        /// <summary>
         /// Creates a controller for the named service.
         /// </summary>
         /// <param name="name">Service name.</param>
@@ -52,7 +58,23 @@ namespace System.ServiceProcess
         /// </summary>
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ReadFields()[0]); }
+            get
+            {
+                if (_status == null)
+                {
+                    _status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ReadFields()[0]);
+                }
+
+                return _status.Value;
+            }
+        }
+
+        /// <summary>
+        /// Forgets the kept status, so that the next read of <see cref="Status"/> reads it anew.
+        /// </summary>
+        public void Refresh()
+        {
+            _status = null;
         }
 
         /// <summary>
@@ -79,6 +101,7 @@ namespace System.ServiceProcess
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime deadline = DateTime.UtcNow + timeout;
+            Refresh();
             while (Status != desiredStatus)
             {
                 if (DateTime.UtcNow > deadline)
@@ -87,6 +110,7 @@ namespace System.ServiceProcess
                 }
 
                 Thread.Sleep(100);
+                Refresh();
             }
         }
 

@@ -124,6 +124,19 @@ namespace Util.SybeVo.Tests
         }
 
         /// <summary>
+        /// A service that stops after its handler was made is seen as stopped, not stopped again.
+        /// </summary>
+        [Fact]
+        public void Stop_WithServiceStoppedMeanwhile_Succeeds()
+        {
+            Workspace.SetService("Svc", "Running 3");
+            WinServiceHandler handler = new WinServiceHandler("Svc");
+            Workspace.SetService("Svc", "Stopped 3");
+
+            Assert.Null(Record.Exception(() => handler.Stop()));
+        }
+
+        /// <summary>
         /// After a patch, a stopped service is running when its start type is automatic and stays
         /// stopped when it is manual.
         /// </summary>
