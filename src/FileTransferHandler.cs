@@ -67,12 +67,14 @@ namespace Util.SybeVo
 
             // backup up current filename to temp dir
             string tempPath = Path.Combine(_tempDir, filename);
-            // Backs up the destination before overwriting it. The destination must already exist
-            // or File.Copy throws. Because this call sits outside the retry loop, a
-            // FileNotFoundException or a locked file surfaces here as-is, not as
-            // ApplicationInfoException.
-            File.Copy(destPath, tempPath, true);
-            LoggerUtils.LogInfo($"Backed up current {filename} at temp path {tempPath}.");
+            // Backs up the destination before overwriting it; a file new to the destination has
+            // nothing to back up. Because this call sits outside the retry loop, a locked file
+            // surfaces here as-is, not as ApplicationInfoException.
+            if (File.Exists(destPath))
+            {
+                File.Copy(destPath, tempPath, true);
+                LoggerUtils.LogInfo($"Backed up current {filename} at temp path {tempPath}.");
+            }
 
             // copy target file into its destination
             // retry after 2 seconds, up to the retry limit

@@ -176,6 +176,20 @@ namespace Util.SybeVo.Tests
         }
 
         /// <summary>
+        /// A config that the service folder lacks is copied there once the core file is at the
+        /// target version.
+        /// </summary>
+        [Fact]
+        public void Patch_CopiesConfigNewToServiceFolder()
+        {
+            Workspace.Write(_workspace.ServiceFolder, "Core.exe", Workspace.NewBinary);
+            File.WriteAllText(Path.Combine(_workspace.PatchFolder, "Core.exe.config"), "new");
+
+            Assert.Contains("Patching done!", _workspace.Run(false));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(_workspace.ServiceFolder, "Core.exe.config")));
+        }
+
+        /// <summary>
         /// A file with no version counts as version 0, so it is left alone and the patch goes on.
         /// </summary>
         [Fact]
