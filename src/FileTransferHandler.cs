@@ -137,21 +137,35 @@ namespace Util.SybeVo
         /// <param name="rollback">Boolean indicator to rollback the copied file(s) to their destination.</param>
         public void Cleanup(bool rollback)
         {
+            // Set when a file can't be restored, so that its backup is kept.
+            bool isRestoreFailed = false;
+
             try
             {
                 if (rollback)
                 {
                     foreach (string file in _copiedFiles)
                     {
-                        // Rollback keeps going only until the first failed restore. That exception
-                        // skips the rest of the files and also the temp folder deletion, leaving
-                        // the backups on disk.
-                        File.Copy(Path.Combine(_tempDir, file), Path.Combine(_destFolderPath, file), true);
+                        // A failed restore is reported and the rest of the files are still restored.
+                        try
+                        {
+                            File.Copy(Path.Combine(_tempDir, file), Path.Combine(_destFolderPath, file), true);
+                        }
+                        catch (Exception ex)
+                        {
+                            isRestoreFailed = true;
+                            LoggerUtils.LogError($"Failed to restore {file}, its backup is kept at {_tempDir}!", ex);
+                            Console.WriteLine($"Failed to restore {file}, its backup is kept at {_tempDir}!");
+                        }
                     }
                 }
 
-                // Runs on both success and rollback, so the backups never outlive this handler.
-                Directory.Delete(_tempDir, true);
+                // Runs on both success and rollback, so the backups outlive this handler only when
+                // a file could not be restored.
+                if (!isRestoreFailed)
+                {
+                    Directory.Delete(_tempDir, true);
+                }
             }
             catch (Exception ex)
             {
