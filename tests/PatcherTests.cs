@@ -222,7 +222,7 @@ namespace Util.SybeVo.Tests
             Assert.True(Workspace.Holds(_workspace.ServiceFolder, "Rolled.dll", Workspace.OldBinary));
             Assert.DoesNotContain(Directory.GetDirectories(Path.GetTempPath()).Except(tempFolders), folder => File.Exists(Path.Combine(folder, "Rolled.dll")));
         }
-    
+
         /// <summary>
         /// A file that can't be restored (its backup is gone) leaves the rest restored and the
         /// backups kept.
@@ -230,7 +230,8 @@ namespace Util.SybeVo.Tests
         [Fact]
         public void Cleanup_WithFailedRestore_RestoresTheRestAndKeepsBackups()
         {
-            foreach (string name in new[] { "A.dll", "B.dll" })
+            string[] names = { "A.dll", "B.dll" };
+            foreach (string name in names)
             {
                 Workspace.Write(_workspace.ServiceFolder, name, Workspace.OldBinary);
                 Workspace.Write(_workspace.PatchFolder, name, Workspace.NewBinary);
@@ -238,7 +239,7 @@ namespace Util.SybeVo.Tests
 
             string[] tempFolders = Directory.GetDirectories(Path.GetTempPath());
             FileTransferHandler handler = new FileTransferHandler(_workspace.PatchFolder, _workspace.ServiceFolder);
-            handler.CopyFiles(new[] { "A.dll", "B.dll" }, true);
+            handler.CopyFiles(names, true);
             string backupFolder = Directory.GetDirectories(Path.GetTempPath()).Except(tempFolders).Single(folder => File.Exists(Path.Combine(folder, "A.dll")));
             File.Delete(Path.Combine(backupFolder, "A.dll"));
 
