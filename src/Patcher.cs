@@ -211,7 +211,7 @@ namespace Util.SybeVo
                         // check target & service file version
                         if (FileVersionUtils.GetVersionFromFile(patchFilePath) > FileVersionUtils.GetVersionFromFile(serviceFilePath))
                         {
-                            LoggerUtils.LogInfo($"Patch file is newer than the current file in the service folder. Proceed to copy with overwrite ...");
+                            LoggerUtils.LogInfo("Patch file is newer than the current file in the service folder. Proceed to copy with overwrite ...");
 
                             // overwrite file
                             fileTransferHandler.CopyFile(patchFileName, true);
@@ -323,8 +323,8 @@ namespace Util.SybeVo
             }
             catch (Exception ex)
             {
-                LoggerUtils.LogError($"Failed to register lincese DLL to .NET Framework assembly!", ex);
-                throw new ApplicationInfoException($"Failed to register license DLL to .NET Framework assembly!");
+                LoggerUtils.LogError("Failed to register lincese DLL to .NET Framework assembly!", ex);
+                throw new ApplicationInfoException("Failed to register license DLL to .NET Framework assembly!");
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.ServiceProcess;
 using Util.SybeVo.Utils;
 
@@ -117,7 +118,7 @@ namespace Util.SybeVo
 
             try
             {
-                using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+                using (Process process = new Process())
                 {
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.RedirectStandardOutput = true;
