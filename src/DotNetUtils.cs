@@ -19,7 +19,7 @@ namespace Util.SybeVo
         /// Check .NET Framework version.
         /// </summary>
         /// <param name="versionReleaseKey">Read .NET Framework version from Windows registry using this key.</param>
-        /// <returns>Boolean element indicator if .NET Fameworke version is met with the input key.</returns>
+        /// <returns>Boolean element indicator if .NET Framework version is met with the input key.</returns>
         public static bool CheckDotNetVersion(int versionReleaseKey)
         {
             using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(_subkey))

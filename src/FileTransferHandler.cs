@@ -7,7 +7,7 @@ using Util.SybeVo.Utils;
 namespace Util.SybeVo
 {
     /// <summary>
-    /// File transfer handler class. Handles file transfer source & destionation, backup, rollback & clean up.
+    /// File transfer handler class. Handles file transfer source & destination, backup, rollback & clean up.
     /// </summary>
     public class FileTransferHandler
     {
@@ -65,7 +65,7 @@ namespace Util.SybeVo
 
             LoggerUtils.LogInfo($"Copying with overwrite from {srcPath} to {destPath}...");
 
-            // backup up current filename to temp dir
+            // back up current file to temp dir
             string tempPath = Path.Combine(_tempDir, filename);
             // Backs up the destination before overwriting it; a file new to the destination has
             // nothing to back up. Because this call sits outside the retry loop, a locked file

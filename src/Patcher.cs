@@ -146,7 +146,7 @@ namespace Util.SybeVo
                     // missing or lower than the required key.
                     LoggerUtils.LogInfo($".NET Framework version release key is older than {_dotNetVersionReleaseKey}, updating .NET Framework runtime...");
 
-                    // update .NET Framwork runtime
+                    // update .NET Framework runtime
                     Console.WriteLine("Updating .NET Framework runtime...");
                     bool isSuccess = DotNetUtils.RunDotNetInstaller(_dotNetInstallerPath);
                     if (!isSuccess)

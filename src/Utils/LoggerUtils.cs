@@ -28,7 +28,7 @@ namespace Util.SybeVo.Utils
         {
             var config = new LoggingConfiguration();
 
-            // The relative FileName resolves against the working directory. DeleteOldFileOnStartup
+            // The relative FileName resolves against the program's folder. DeleteOldFileOnStartup
             // means each run replaces the previous log.
             var logFile = new FileTarget
             {
